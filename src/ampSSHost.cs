@@ -385,7 +385,7 @@ namespace ampSSHost {
 
       // Groups 
       // Remove "NA" work packages whcih have been deleted from AMP 
-      cmd = string.Format("Delete From alcPMWPsInterfaceToAMP Where (WPType = {0}) and (AMPId Not In (Select SATIRID From P_GRUP Where (PROJEID = {1})))", GroupType, AMPProjId);
+      cmd = string.Format("Delete From alcPMWPsInterfaceToAMP Where (WPType = {0}) and (AMPId Not In (Select SATIRID From P_GRUP Where (PROJEID = {1})) and (ProjGID = '{2}'))", GroupType, AMPProjId, ProjGID);
       Datastore.ExecScript(cmd, null);
 
       // Find any new groups created in AMP since the last update. To do this use the following logic:

@@ -23,13 +23,12 @@ namespace ILVSLib.Datastores {
   }
 
   public class Datastore {
-    // T-SQL names and operators that the given SQL uses; run once a database by each process.
+    // T-SQL names and operators that the given SQL uses; run on a database that lacks them.
     const string TSqlScript = @"Create Schema If Not Exists dbo;
 Create Or Replace Function dbo.newid() Returns varchar Language sql As 'Select gen_random_uuid()::varchar';
 Create Or Replace Function dbo.isnull(anycompatible, anycompatible) Returns anycompatible Language sql As 'Select coalesce($1, $2)';
 Do $$ Begin Create Operator dbo.+ (LeftArg = text, RightArg = text, Function = textcat); Exception When duplicate_function Then Null; End $$;
 Do $$ Begin Create Domain dbo.uniqueidentifier As varchar(36); Exception When duplicate_object Then Null; End $$;";
-    static readonly HashSet<string> Prepared = new HashSet<string>();
     readonly NpgsqlConnection conn;
     List<string> schemaTables;
 
@@ -38,8 +37,7 @@ Do $$ Begin Create Domain dbo.uniqueidentifier As varchar(36); Exception When du
       if (database != null) csb.Database = database;
       conn = new NpgsqlConnection(csb.ToString());
       conn.Open();
-      lock (Prepared)
-        if (Prepared.Add(csb.Host + csb.Port + "/" + csb.Database)) ExecScript(TSqlScript, null);
+      if ((bool)CreateAndLoadDatatable("tsql", "Select to_regtype('dbo.uniqueidentifier') Is Null").Rows[0][0]) ExecScript(TSqlScript, null);
       if (spec.Filename != null) {
         string schema = "file_" + Guid.NewGuid().ToString("N");
         ExecScript("Create Schema " + schema + "; Set search_path To " + schema + ", public, dbo;\n" + File.ReadAllText(spec.Filename), null);
