@@ -48,4 +48,11 @@ static class Db {
     services.Datastore.ExecScript("Insert Into alcPMMeasurementWPs (ProjGID, MSRMNTGID, WPGID, Value) Values (@p0, @p1, @p2, @p3)", null, services.ProjGID, gid, wpGID, value);
     return gid;
   }
+
+  // ... and the plug-in's hook after the host saved it
+  public static Guid SaveMeasurement(ampSSProjectsHostServices services, Guid sheet, string wpGID) {
+    Guid gid = AddMeasurement(services, sheet, Guid.Empty, wpGID, 1);
+    services.AfterMeasurementSave(null, new HostServices.Measurement { MSRMNTGID = gid }, null);
+    return gid;
+  }
 }

@@ -19,9 +19,7 @@ public class ProjectTests {
     Assert.Equal(5, Count(p1, "alcPMWPsInterfaceToAMP", " and WPType = 2"));
     Assert.Equal(7, Count(p1, "alcPMWPsInterfaceToAMP", " and WPType = 1"));
 
-    string wp105 = Db.WPGID(p1, 105, 2);
-    Guid m = Db.AddMeasurement(p1, Guid.NewGuid(), Guid.Empty, wp105, 2);
-    new ampIntfc.ampInterface().AfterMeasurementSave(null, new HostServices.Measurement { MSRMNTGID = m }, null, p1.ProjGID, p1.Datastore);
+    Db.SaveMeasurement(p1, Guid.NewGuid(), Db.WPGID(p1, 105, 2));
     p1.Datastore.ExecScript("Delete From P_YM Where SATIRID = 105; Insert Into P_YM Values (106, 1, 21, 4, 1, '27.582')", null);
     ampSSProjectsHostServices again = Db.Open(spec, "ProjId:1;UserId:5;");
     Assert.Equal(p1.ProjGID, again.ProjGID);
