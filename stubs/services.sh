@@ -21,6 +21,7 @@ done
 export AMPSS_DB="Host=127.0.0.1;Port=$AMPSS_PGPORT;Username=postgres;Database=amp"
 export DISPLAY=${DISPLAY:-:99}
 if ! kill -0 "$(cat /tmp/.X${DISPLAY#:}-lock 2>/dev/null)" 2>/dev/null; then
+  rm -f /tmp/.X11-unix/X${DISPLAY#:}
   (Xvfb "$DISPLAY" -screen 0 1024x768x24 >/dev/null 2>&1 &)
-  sleep 1
+  for _i in $(seq 50); do [ -S /tmp/.X11-unix/X${DISPLAY#:} ] && break; sleep 0.2; done
 fi
