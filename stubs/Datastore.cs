@@ -94,10 +94,10 @@ Do $$ Begin Create Domain dbo.uniqueidentifier As varchar(36); Exception When du
       string[] keyCols = keys.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
       string where = " Where " + string.Join(" and ", keyCols.Select(k => k + " = @o_" + k));
       NpgsqlDataAdapter da = new NpgsqlDataAdapter();
-      da.InsertCommand = Command(string.Format("Insert Into {0} ({1}) Values ({2})", table, string.Join(", ", cols), string.Join(", ", cols.Select(c => "@" + c))), cols, new string[0]);
+      da.InsertCommand = AdapterCommand(string.Format("Insert Into {0} ({1}) Values ({2})", table, string.Join(", ", cols), string.Join(", ", cols.Select(c => "@" + c))), cols, new string[0]);
       if (keyCols.Length > 0) {
-        da.UpdateCommand = Command("Update " + table + " Set " + string.Join(", ", cols.Select(c => c + " = @" + c)) + where, cols, keyCols);
-        da.DeleteCommand = Command("Delete From " + table + where, new string[0], keyCols);
+        da.UpdateCommand = AdapterCommand("Update " + table + " Set " + string.Join(", ", cols.Select(c => c + " = @" + c)) + where, cols, keyCols);
+        da.DeleteCommand = AdapterCommand("Delete From " + table + where, new string[0], keyCols);
       }
       // GIDs are kept as text
       da.RowUpdating += (s, e) => {
@@ -107,7 +107,7 @@ Do $$ Begin Create Domain dbo.uniqueidentifier As varchar(36); Exception When du
       return da;
     }
 
-    NpgsqlCommand Command(string sql, string[] cols, string[] keyCols) {
+    NpgsqlCommand AdapterCommand(string sql, string[] cols, string[] keyCols) {
       NpgsqlCommand cmd = new NpgsqlCommand(sql, conn);
       foreach (string c in cols) cmd.Parameters.Add(new NpgsqlParameter { ParameterName = c, SourceColumn = c });
       foreach (string k in keyCols) cmd.Parameters.Add(new NpgsqlParameter { ParameterName = "o_" + k, SourceColumn = k, SourceVersion = DataRowVersion.Original });
