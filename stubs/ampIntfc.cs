@@ -2,7 +2,6 @@
 // interface table (alcPMMeasurementsInterfaceToAMP) that the program reads.
 using System;
 using System.Data;
-using ILVSLib;
 using ILVSLib.Datastores;
 using HostServices;
 
@@ -19,11 +18,10 @@ namespace ampIntfc {
     // The project's rows of the measurement interface table that match every "Column:Value;" token in prms.
     public DataTable DataOp(Datastore datastore, string projGID, object prms) {
       DataTable dt = datastore.CreateAndLoadDatatable("alcPMMeasurementsInterfaceToAMP", "Select * From alcPMMeasurementsInterfaceToAMP Where ProjGID = @p0", null, projGID);
-      string tokens = (prms ?? "").ToString();
-      foreach (string token in tokens.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
-        string column = token.Split(':')[0];
+      foreach (string token in (prms ?? "").ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
+        string column = token.Split(':')[0], value = token.Substring(column.Length + 1);
         foreach (DataRow dr in dt.Select())
-          if (!string.Equals(dr[column].ToString(), ilLIB.ReadToken(column, tokens, ";"), StringComparison.OrdinalIgnoreCase)) dr.Delete();
+          if (!string.Equals(dr[column].ToString(), value, StringComparison.OrdinalIgnoreCase)) dr.Delete();
       }
       dt.AcceptChanges();
       return dt;
