@@ -45,15 +45,15 @@ public class StartTests {
     foreach (string table in new[] { "alcDBStatus", "alcPMProjects", "alcPMWPsInterfaceToAMP", "alcPMMeasurementsInterfaceToAMP" })
       Assert.True(services.Datastore.TableExists(table), table);
     Assert.True(services.Datastore.ViewExists("VEXNUSERGRUPYETKI"));
-    Assert.Equal("1.016", services.Datastore.CreateAndLoadDatatable("v", "Select DBVersion From alcDBStatus").Rows[0][0]);
+    Assert.Equal("1.016", Db.Rows(services, "Select DBVersion From alcDBStatus").Rows[0][0]);
 
     services.Datastore.ExecScript("Insert Into alcPMMeasurementsInterfaceToAMP (ProjGID, MSRMNTGID, WPGID, Count, Width, Length, Formula) Values " +
       "(@p0, @p1, @p0, 2, 3, 4, 'L*W'), (@p0, @p2, @p0, 5, 6, 7, Null), (@p0, @p3, @p0, 8, 9, 10, ''); Update alcDBStatus Set DBVersion = '1.011'",
       null, Guid.Empty, "a", "b", "c");
     services = new ampSSProjectsHostServices(spec);
     services.Initialize();
-    Assert.Equal("1.016", services.Datastore.CreateAndLoadDatatable("v", "Select DBVersion From alcDBStatus").Rows[0][0]);
-    DataTable dt = services.Datastore.CreateAndLoadDatatable("m", "Select MSRMNTGID || ':' || Count || ',' || Width || ',' || Length From alcPMMeasurementsInterfaceToAMP Order By MSRMNTGID");
+    Assert.Equal("1.016", Db.Rows(services, "Select DBVersion From alcDBStatus").Rows[0][0]);
+    DataTable dt = Db.Rows(services, "Select MSRMNTGID || ':' || Count || ',' || Width || ',' || Length From alcPMMeasurementsInterfaceToAMP Order By MSRMNTGID");
     Assert.Equal(new object[] { "a:0,0,0", "b:5,6,7", "c:8,9,10" }, new[] { dt.Rows[0][0], dt.Rows[1][0], dt.Rows[2][0] });
   }
 }
