@@ -277,7 +277,7 @@ namespace ampSSHost {
                   string.Format("Inner Join P_YM On (alcPMWPsInterfaceToAMP.AMPId = P_YM.SATIRID) and (P_YM.PROJEID = {0}) ", AMPProjId) +
                 "Inner Join alcPMMeasurementWPs On (alcPMWPsInterfaceToAMP.WPGID = alcPMMeasurementWPs.WPGID) " +
                   string.Format("Inner Join alcPMMeasurements On (alcPMMeasurements.MSRMNTGID = alcPMMeasurementWPs.MSRMNTGID) and (alcPMMeasurements.MSRMNTProjGID = '{0}') ", ProjGID) +
-                  string.Format("Where (alcPMMeasurements.MSRMNTOwnerGID = '{0}') and (alcPMMeasurementWPs.ProjGID = '{1}') and (alcPMWPsInterfaceToAMP.ProjGID = '{1}') and (alcPMMeasurementWPs.WPGID <> '{0}') and (P_YM.PARENTID in ({3})) ",
+                  string.Format("Where (alcPMMeasurements.MSRMNTOwnerGID = '{0}') and (alcPMMeasurementWPs.ProjGID = '{1}') and (alcPMWPsInterfaceToAMP.ProjGID = '{1}') and (alcPMMeasurementWPs.WPGID <> '{2}') and (P_YM.PARENTID in ({3})) ",
                                       MSRMNTOwnerGID, ProjGID, Guid.Empty.ToString(), GRUPS) +
                 ") select * from WBSMeasurementsTree";
       DataTable dt = Datastore.CreateAndLoadDatatable(DataItem.WBSData.ToString(), comm, txn);
