@@ -15,7 +15,7 @@ Create Table alcPMWPsInterfaceToAMP (WPGID varchar(36), AMPId int, WPType int);
 Insert Into alcPMWPsInterfaceToAMP Values ('w1', 501, 1), ('w2', 601, 2), ('w3', 602, 2), ('w4', 601, 1);";
 
   [Fact]
-  public void J11_ImportProjectMakesANewProjectWithRemappedWPs() {
+  public void ImportProjectMakesANewProjectWithRemappedWPs() {
     string file = Path.GetTempFileName();
     File.WriteAllText(file, RawProject);
     ampSSProjectsHostServices s = new ampSSProjectsHostServices(Db.Fresh("ampss_t_import", "ProjId:1;UserId:5;"));

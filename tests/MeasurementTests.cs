@@ -14,7 +14,7 @@ public class MeasurementTests {
   }
 
   [Fact]
-  public void J7_OnDeleteSheetRemovesThatSheetsInterfaceRows() {
+  public void OnDeleteSheetRemovesThatSheetsInterfaceRows() {
     ampSSProjectsHostServices p1 = Db.Open(spec, "ProjId:1;UserId:5;"), p2 = Db.Open(spec, "ProjId:2;UserId:5;");
     Guid sheet = Guid.NewGuid();
     string wp = Db.WPGID(p1, 101, 2);
@@ -26,7 +26,7 @@ public class MeasurementTests {
   }
 
   [Fact]
-  public void J8_MeasurementWPUpdatesNeedAWorkItemOfTheProject() {
+  public void MeasurementWPUpdatesNeedAWorkItemOfTheProject() {
     ampSSProjectsHostServices p = Db.Open(spec, "ProjId:1;UserId:5;");
     string wp101 = Db.WPGID(p, 101, 2), wp102 = Db.WPGID(p, 102, 2);
     Guid m = Db.AddMeasurement(p, Guid.NewGuid(), Guid.Empty, wp101, 2);
@@ -49,7 +49,7 @@ public class MeasurementTests {
   }
 
   [Fact]
-  public void J9_AfterMeasurementSaveWritesItsInterfaceRows() {
+  public void AfterMeasurementSaveWritesItsInterfaceRows() {
     ampSSProjectsHostServices p = Db.Open(spec, "ProjId:1;UserId:5;");
     string wp101 = Db.WPGID(p, 101, 2), wp102 = Db.WPGID(p, 102, 2);
     Guid m = Db.AddMeasurement(p, Guid.NewGuid(), Guid.Empty, wp101, 2);
@@ -67,7 +67,7 @@ public class MeasurementTests {
   }
 
   [Fact]
-  public void J10_DataOpReturnsTheProjectsRowsForTheTokens() {
+  public void DataOpReturnsTheProjectsRowsForTheTokens() {
     ampSSProjectsHostServices p1 = Db.Open(spec, "ProjId:1;UserId:5;"), p2 = Db.Open(spec, "ProjId:2;UserId:5;");
     string wp101 = Db.WPGID(p1, 101, 2);
     Guid m = Db.SaveMeasurement(p1, Guid.NewGuid(), wp101);

@@ -13,7 +13,7 @@ public class ProjectTests {
   }
 
   [Fact]
-  public void J4_InitProjectCreatesReusesAndSyncsTheProject() {
+  public void InitProjectCreatesReusesAndSyncsTheProject() {
     ampSSProjectsHostServices p1 = Db.Open(spec, "ProjId:1;UserId:5;");
     Assert.Equal("1", Db.Rows(p1, "Select ProjCode From alcPMProjects Where ProjGID = @p0", p1.ProjGID).Rows[0][0]);
     Assert.Equal(5, Count(p1, "alcPMWPsInterfaceToAMP", " and WPType = 2"));
@@ -34,7 +34,7 @@ public class ProjectTests {
   }
 
   [Fact]
-  public void J5_LoadWBSShowsWhatTheUserMaySee() {
+  public void LoadWBSShowsWhatTheUserMaySee() {
     ampSSProjectsHostServices s = Db.Open(spec, "ProjId:1;UserId:5;");
     DataTable dt = s.LoadWBS(Guid.NewGuid(), null);
     Assert.Equal(new object[] { 10, 11, 20, 21, 101, 102, 104 }, dt.Select("", "ObjPos").Select(r => r["ObjPos"]));
@@ -48,7 +48,7 @@ public class ProjectTests {
   }
 
   [Fact]
-  public void J6_LoadWBSMeasurementsTreeShowsTheOwnersMeasurements() {
+  public void LoadWBSMeasurementsTreeShowsTheOwnersMeasurements() {
     ampSSProjectsHostServices s = Db.Open(spec, "ProjId:1;UserId:5;");
     Guid owner = Guid.NewGuid(), sheet = Guid.NewGuid();
     Guid m1 = Db.AddMeasurement(s, sheet, owner, Db.WPGID(s, 101, 2), 2.5, 7);

@@ -7,7 +7,7 @@ using ampSSHost;
 
 public class StartTests {
   [Fact]
-  public void J1_LibraryDatastoreOpensOnLibDBName() {
+  public void LibraryDatastoreOpensOnLibDBName() {
     DatastoreSpec spec = Db.Fresh("ampss_t_lib");
     ampSSLibHostServices.LibDBName = "ampss_t_lib";
     Assert.Equal("ampss_t_lib", new ampSSLibHostServices(spec).Datastore.CreateAndLoadDatatable("db", "Select current_database()").Rows[0][0]);
@@ -17,7 +17,7 @@ public class StartTests {
   }
 
   [Fact]
-  public void J2_InitializeSetsFlagsAndLogsInTheUser() {
+  public void InitializeSetsFlagsAndLogsInTheUser() {
     DatastoreSpec spec = Db.Fresh("ampss_t_users", "ProjId:1;UserId:5;EmbeddedInAMP:1;");
     ampSSApplicationManagementHostServices.UsersDBName = "ampss_t_users";
     ampSSApplicationManagementHostServices services = new ampSSApplicationManagementHostServices(spec);
@@ -37,7 +37,7 @@ public class StartTests {
   }
 
   [Fact]
-  public void J3_ProjectsDatabaseIsCreatedThenUpgradedStepByStep() {
+  public void ProjectsDatabaseIsCreatedThenUpgradedStepByStep() {
     DatastoreSpec spec = Db.Fresh("ampss_t_projdb");
     ampSSProjectsHostServices services = new ampSSProjectsHostServices(spec);
     services.Initialize();
